@@ -20,9 +20,13 @@ namespace Example
             Dictionary<string, Guid> users = new Dictionary<string, Guid>();
             Guid User(string name)
             {
-                Entity user = new Entity("systemuser");
-                user["fullname"] = name;
-                return users.TryGetValue(name, out Guid id) ? id : users[name] = service.Create(user);
+                if (!users.ContainsKey(name))
+                {
+                    Entity user = new Entity("systemuser");
+                    user["fullname"] = name;
+                    users[name] = service.Create(user);
+                }
+                return users[name];
             }
 
             try
