@@ -18,12 +18,13 @@ namespace Example
         {
             OrganizationService service = new OrganizationService();
             Dictionary<string, Guid> users = new Dictionary<string, Guid>();
-            Guid User(string name)
+            Guid User(string name, object unit)
             {
                 if (!users.ContainsKey(name))
                 {
                     Entity user = new Entity("systemuser");
                     user["fullname"] = name;
+                    user["businessunitid"] = unit;
                     users[name] = service.Create(user);
                 }
                 return users[name];
@@ -33,24 +34,21 @@ namespace Example
             {
                 foreach (string[] line in File.ReadAllLines(args[0]).Where(line => line.Contains(':')).Select(line => line.Split(':')))
                 {
+                    string[] names = line[0].Split('/');
                     Entity role = new Entity("role");
-                    role["name"] = line[0].Trim();
+                    role["name"] = names.Last().Trim();
+                    role["businessunitid"] = names.Length > 1 ? names[0] : null;
                     service.Create(role);
                     foreach (string name in line[1].Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                     {
-                        service.Associate("systemuser", User(name), new Relationship("systemuserroles_association"), new EntityReferenceCollection() { role.ToEntityReference() });
+                        service.Associate("systemuser", User(name, role["businessunitid"]), new Relationship("systemuserroles_association"), new EntityReferenceCollection() { role.ToEntityReference() });
                     }
                 }
-                Guid userId = User(args[2]);
-                WorkflowInvoker invoker = new WorkflowInvoker((Activity)Activator.CreateInstance(typeof(AutoPylot.DoesUserHaveRole).Assembly.GetType("AutoPylot." + args[1], true)));
+                Guid userId = User(args[2], null);
+                WorkflowInvoker invoker = new WorkflowInvoker((CodeActivity)Activator.CreateInstance(typeof(AutoPylot.DoesUserHaveRole).Assembly.GetType("AutoPylot." + args[1], true)));
                 invoker.Extensions.Add(WorkflowContext.StartedBy(userId));
                 invoker.Extensions.Add(service);
-                Dictionary<string, object> inputs = new Dictionary<string, object>() { { "userRefInput", new EntityReference("systemuser", userId) } };
-                if (args.Length > 3)
-                {
-                    inputs["roleNameInput"] = args[3];
-                }
-                foreach (KeyValuePair<string, object> output in invoker.Invoke(inputs))
+                foreach (KeyValuePair<string, object> output in invoker.Invoke(new Dictionary<string, object>() { { "userRefInput", new EntityReference("systemuser", userId) }, { "roleNameInput", args[3] } }))
                 {
                     Console.WriteLine(output.Key + ": " + output.Value);
                 }

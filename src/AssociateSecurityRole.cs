@@ -36,11 +36,10 @@ namespace AutoPylot
             PylotTools tools = new PylotTools();
             // When zero or several roles carry this name, the lookup yields Guid.Empty, and that
             // id is what gets associated.
-            Guid roleId = tools.GetRoleId(roleToAssociate, service);
+            Guid roleId = tools.GetRoleId(roleToAssociate, userRef.Id, service);
 
-            // The check matches role names by case-insensitive substring, so a user holding a role
-            // whose name contains this text counts as already having it and is skipped.
-            if (!tools.DoesUserHaveRole(roleToAssociate, userRef.Id, service))
+            // The check matches the whole role name, ignoring case.
+            if (!tools.DoesUserHaveRole(roleToAssociate, userRef.Id, service, true))
             {
                 service.Associate("systemuser", userRef.Id, new Relationship("systemuserroles_association"), new EntityReferenceCollection() { new EntityReference("role", roleId) });
             }
@@ -73,11 +72,9 @@ namespace AutoPylot
             String roleToDisassociate = roleNameInput.Get(context);
 
             PylotTools tools = new PylotTools();
-            Guid roleId = tools.GetRoleId(roleToDisassociate, service);
+            Guid roleId = tools.GetRoleId(roleToDisassociate, userRef.Id, service);
 
-            // A substring match on another role's name can pass this check while the id below
-            // still points at the exactly named role.
-            if (tools.DoesUserHaveRole(roleToDisassociate, userRef.Id, service))
+            if (tools.DoesUserHaveRole(roleToDisassociate, userRef.Id, service, true))
             {
                 service.Disassociate("systemuser", userRef.Id, new Relationship("systemuserroles_association"), new EntityReferenceCollection() { new EntityReference("role", roleId) });
             }
@@ -113,7 +110,7 @@ namespace AutoPylot
             String roleToMatch = roleNameInput.Get(context);
 
             PylotTools tools = new PylotTools();
-            Guid roleId = tools.GetRoleId(roleToMatch, service);
+            Guid roleId = tools.GetRoleId(roleToMatch, userRef.Id, service);
 
 
             // The answer comes from the role-name match alone, not from the looked-up id.

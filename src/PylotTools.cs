@@ -16,11 +16,13 @@ namespace AutoPylot
         /// <summary>
         /// Matches on the exact role name; only one result gives an id, and no match or several
         /// matches return Guid.Empty.
+        /// Only roles of the user's business unit, the ones the user can be given, are matched.
         /// </summary>
-        public Guid GetRoleId(String roleName, IOrganizationService service)
+        public Guid GetRoleId(String roleName, Guid userId, IOrganizationService service)
         {
             QueryExpression queryRoles = new QueryExpression("role");
             queryRoles.Criteria.AddCondition("name", ConditionOperator.Equal, roleName);
+            queryRoles.AddLink("systemuser", "businessunitid", "businessunitid").LinkCriteria.AddCondition("systemuserid", ConditionOperator.Equal, userId);
             EntityCollection roles = service.RetrieveMultiple(queryRoles);
 
             if (roles.Entities.Count == 1)
@@ -33,8 +35,9 @@ namespace AutoPylot
         /// <summary>
         /// Returns true when any role linked to the user has a name containing roleName, ignoring
         /// case; "Sales" matches "Sales Manager".
+        /// With wholeName, the whole name must match.
         /// </summary>
-        public Boolean DoesUserHaveRole(String roleName, Guid userId, IOrganizationService service)
+        public Boolean DoesUserHaveRole(String roleName, Guid userId, IOrganizationService service, Boolean wholeName = false)
         {
             Boolean hasRole = false;
 
@@ -69,7 +72,8 @@ namespace AutoPylot
                 {
                     // Each name is lowercased before the comparison, so the check ignores case; a
                     // null roleName throws here.
-                    if (result.Attributes["name"].ToString().ToLower().Contains(roleName.ToLower()))
+                    String name = result.Attributes["name"].ToString().ToLower();
+                    if (wholeName ? name == roleName.ToLower() : name.Contains(roleName.ToLower()))
                         hasRole = true;
                 }
             }

@@ -43,6 +43,10 @@ namespace CrmServer
                 {
                     throw new InvalidOperationException("role with id " + role.Id + " does not exist.");
                 }
+                if (records.Any(record => record.LogicalName == "systemuserroles" && record["systemuserid"].Equals(entityId) && record["roleid"].Equals(role.Id)))
+                {
+                    throw new InvalidOperationException("Cannot insert duplicate key.");
+                }
                 Entity link = new Entity("systemuserroles");
                 link["systemuserid"] = entityId;
                 link["roleid"] = role.Id;

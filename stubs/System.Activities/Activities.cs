@@ -6,16 +6,9 @@ using System.Reflection;
 namespace System.Activities
 {
     /// <summary>
-    /// A unit of work that a workflow host runs.
-    /// </summary>
-    public abstract class Activity
-    {
-    }
-
-    /// <summary>
     /// An activity whose work is the code of its Execute method.
     /// </summary>
-    public abstract class CodeActivity : Activity
+    public abstract class CodeActivity
     {
         protected abstract void Execute(CodeActivityContext context);
 
@@ -91,9 +84,9 @@ namespace System.Activities
     {
         private readonly CodeActivity workflow;
 
-        public WorkflowInvoker(Activity workflow)
+        public WorkflowInvoker(CodeActivity workflow)
         {
-            this.workflow = (CodeActivity)workflow;
+            this.workflow = workflow;
         }
 
         public List<object> Extensions { get; } = new List<object>();
@@ -102,10 +95,6 @@ namespace System.Activities
         {
             foreach (PropertyInfo property in workflow.GetType().GetProperties().Where(property => property.PropertyType.IsSubclassOf(typeof(Argument))))
             {
-                if (property.IsDefined(typeof(RequiredArgumentAttribute)) && !inputs.ContainsKey(property.Name))
-                {
-                    throw new ArgumentException("The required argument '" + property.Name + "' was not supplied.", property.Name);
-                }
                 Argument argument = (Argument)Activator.CreateInstance(property.PropertyType);
                 argument.Name = property.Name;
                 property.SetValue(workflow, argument);

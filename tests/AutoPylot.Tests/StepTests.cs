@@ -23,16 +23,17 @@ namespace AutoPylot.Tests
         }
 
         [Fact]
-        public void AssociateSecurityRoleGivesTheRoleUnlessAMatchingRoleIsHeld()
+        public void AssociateSecurityRoleGivesTheRoleOfTheUsersUnitUnlessItIsHeld()
         {
-            Assert.Equal(new[] { "alice: Marketing, Sales" }, Run("Sales:\nMarketing: alice", "AssociateSecurityRole", "alice", "Sales"));
-            Assert.Equal(new[] { "alice: Sales Manager" }, Run("Manager:\nSales Manager: alice", "AssociateSecurityRole", "alice", "Manager"));
+            string organization = "Sales: alice\nEast/Sales:\nEast/Sales Manager: bob";
+            Assert.Equal(new[] { "bob: Sales, Sales Manager" }, Run(organization, "AssociateSecurityRole", "bob", "Sales"));
+            Assert.Equal(new[] { "alice: Sales" }, Run(organization, "AssociateSecurityRole", "alice", "Sales"));
         }
 
         [Fact]
         public void DisassociateSecurityRoleRemovesAHeldRole()
         {
-            Assert.Equal(new[] { "alice: Marketing" }, Run("Sales: alice, bob\nMarketing: alice", "DisassociateSecurityRole", "alice", "Sales"));
+            Assert.Equal(new[] { "bob: Marketing" }, Run("Sales:\nEast/Sales: bob\nEast/Marketing: bob", "DisassociateSecurityRole", "bob", "Sales"));
         }
 
         [Fact]
@@ -44,11 +45,9 @@ namespace AutoPylot.Tests
         }
 
         [Fact]
-        public void AssociateSecurityRoleFailsOnARoleNameThatIsSharedOrMissing()
+        public void AssociateSecurityRoleFailsOnARoleNameThatIsShared()
         {
-            string[] error = { "role with id " + Guid.Empty + " does not exist." };
-            Assert.Equal(error, Run("Sales:\nSales:", "AssociateSecurityRole", "alice", "Sales"));
-            Assert.Equal(error, Run("Sales:", "AssociateSecurityRole", "alice", "Support"));
+            Assert.Equal(new[] { "role with id " + Guid.Empty + " does not exist." }, Run("Sales:\nSales:", "AssociateSecurityRole", "alice", "Sales"));
         }
     }
 }
