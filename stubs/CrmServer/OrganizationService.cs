@@ -43,7 +43,7 @@ namespace CrmServer
                 {
                     throw new InvalidOperationException("role with id " + role.Id + " does not exist.");
                 }
-                if (records.Any(record => record.LogicalName == "systemuserroles" && record["systemuserid"].Equals(entityId) && record["roleid"].Equals(role.Id)))
+                if (records.Any(record => Linked(record, entityId, role.Id)))
                 {
                     throw new InvalidOperationException("Cannot insert duplicate key.");
                 }
@@ -56,8 +56,12 @@ namespace CrmServer
 
         public void Disassociate(string entityName, Guid entityId, Relationship relationship, EntityReferenceCollection relatedEntities)
         {
-            records.RemoveAll(record => record.LogicalName == "systemuserroles" && record["systemuserid"].Equals(entityId)
-                && relatedEntities.Any(role => record["roleid"].Equals(role.Id)));
+            records.RemoveAll(record => relatedEntities.Any(role => Linked(record, entityId, role.Id)));
+        }
+
+        private static bool Linked(Entity record, Guid userId, Guid roleId)
+        {
+            return record.LogicalName == "systemuserroles" && record["systemuserid"].Equals(userId) && record["roleid"].Equals(roleId);
         }
 
         public Entity Retrieve(string entityName, Guid id, ColumnSet columnSet) => throw new NotSupportedException();
